@@ -12,7 +12,7 @@ $(OUT)/libuser32.so: stubs/user32/user32.c
 	gcc -shared -fPIC -O2 -Wall -o $@ $< -lX11 -lpthread
 
 test: all
-	xvfb-run -a true
+	xvfb-run -a mono $(OUT)/ClickNavigator.Tests.exe
 
 run: all
 	cd $(OUT) && mono ClickNavigator.exe
