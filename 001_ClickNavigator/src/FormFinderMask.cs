@@ -56,7 +56,6 @@ namespace ClickNavigator
 			this.Text = "ウィンドウの選択";
 			this.TopMost = true;
 			this.KeyDown += new System.Windows.Forms.KeyEventHandler(this.FormFinderMask_KeyDown);
-			this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.FormFinderMask_MouseDown);
 			this.Load += new System.EventHandler(this.FormFinderMask_Load);
 			this.ResumeLayout(false);
 		}
@@ -75,7 +74,7 @@ namespace ClickNavigator
 		private void FormFinderMask_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
 		{
 			Point point = Control.MousePosition;
-			// マスク自身が見つからないように、先に隠す
+			// マスク自身が見つからないように、先に隠して画面に反映させる
 			this.Visible = false;
 			Application.DoEvents();
 			IntPtr ptr = WindowFromPoint(point);
