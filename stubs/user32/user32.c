@@ -12,6 +12,7 @@
  */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <errno.h>
 #include <pthread.h>
 #include <stdarg.h>
 #include <stdint.h>
@@ -19,7 +20,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
-#include <unistd.h>
+#include <time.h>
 
 typedef struct { int32_t x, y; } POINT;
 typedef struct { POINT pt; uint32_t mouseData, flags, time; uintptr_t extraInfo; } MSLLHOOKSTRUCT;
@@ -82,7 +83,10 @@ static int deviceLine(const char *line)
 	if(sscanf(line, "%15s %d %d", verb, &pt.x, &pt.y) < 2)
 		return 1;
 	if(strcmp(verb, "wait") == 0) {
-		usleep(pt.x * 1000);
+		/* Mono's signals to this thread cut a sleep short: sleep out the rest */
+		struct timespec delay = { pt.x / 1000, pt.x % 1000 * 1000000L };
+		while(nanosleep(&delay, &delay) != 0 && errno == EINTR)
+			;
 		return 1;
 	}
 	for(i = 0; i < sizeof events / sizeof events[0]; i++)
@@ -96,21 +100,18 @@ static int deviceLine(const char *line)
 	return wanted;
 }
 
-/* Reads the device file; a FIFO is opened again each time its writer closes it. */
+/* Reads the device file. A FIFO is opened for writing too, so that it stays open from one writer
+   to the next and nothing a writer sends is lost between them. */
 static void *device(void *path)
 {
 	char line[128];
 	struct stat st;
-	int again = 1;
-	while(again) {
-		FILE *file = fopen(path, "r");
-		if(!file)
-			break;
-		while(again && fgets(line, sizeof line, file))
-			again = deviceLine(line);
+	FILE *file = fopen(path, stat(path, &st) == 0 && S_ISFIFO(st.st_mode) ? "r+" : "r");
+	int again = file != NULL;
+	while(again && fgets(line, sizeof line, file))
+		again = deviceLine(line);
+	if(file)
 		fclose(file);
-		again = again && stat(path, &st) == 0 && S_ISFIFO(st.st_mode);
-	}
 	pthread_mutex_lock(&lock);
 	deviceRunning = 0;
 	pthread_mutex_unlock(&lock);
