@@ -49,19 +49,24 @@ namespace ClickNavigator.Tests
 			typeof(ContextMenu).GetMethod("OnPopup", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(field<ContextMenu>("contextMenuTaskpanel"), new object[] {EventArgs.Empty});
 		}
 
+		private void assertSettings(bool longTap, decimal freeze, decimal antiShake, bool wheelStroke, decimal wheelValue, bool escapeDrag, bool clickPlusPlus)
+		{
+			Assert.AreEqual(longTap, field<CheckBox>("checkBoxLongtapLDown").Checked);
+			Assert.AreEqual(freeze, field<NumericUpDown>("numericUpDownFreeze").Value);
+			Assert.AreEqual(antiShake, field<NumericUpDown>("numericUpDownAntiShake").Value);
+			Assert.AreEqual(wheelStroke, field<CheckBox>("checkBoxWheelStroke").Checked);
+			Assert.AreEqual(wheelValue, field<NumericUpDown>("numericUpDownWheelValue").Value);
+			Assert.AreEqual(escapeDrag, field<CheckBox>("checkBoxEscapeDrag").Checked);
+			Assert.AreEqual(clickPlusPlus, field<CheckBox>("checkBoxIntelliClick").Checked);
+		}
+
 		[Test]
 		public void StartAppliesIniAndListsTools()
 		{
 			File.WriteAllText(ini, "[ClickNavigator]\nLongTapConvert=False\nFreeze=2.5\nAntiShake=8\nWheelStroke=True\nWheelValue=-6\nEscapeDrag=True\nClickPlusPlus=True\nException=Foo|Bar");
 			start();
 			Assert.IsFalse(form.Visible);
-			Assert.IsFalse(field<CheckBox>("checkBoxLongtapLDown").Checked);
-			Assert.AreEqual(2.5m, field<NumericUpDown>("numericUpDownFreeze").Value);
-			Assert.AreEqual(8m, field<NumericUpDown>("numericUpDownAntiShake").Value);
-			Assert.IsTrue(field<CheckBox>("checkBoxWheelStroke").Checked);
-			Assert.AreEqual(-6m, field<NumericUpDown>("numericUpDownWheelValue").Value);
-			Assert.IsTrue(field<CheckBox>("checkBoxEscapeDrag").Checked);
-			Assert.IsTrue(field<CheckBox>("checkBoxIntelliClick").Checked);
+			assertSettings(false, 2.5m, 8m, true, -6m, true, true);
 			CollectionAssert.AreEqual(new string[] {"Foo", "Bar"}, field<ListBox>("listBoxExceptions").Items);
 			Assert.AreEqual("DisplayGuard", field<MenuItem>("menuItemTool").MenuItems[0].Text);
 			Assert.AreEqual("DisplayGuard", field<ContextMenu>("contextMenuTools").MenuItems[0].Text);
@@ -198,13 +203,7 @@ namespace ClickNavigator.Tests
 			form.Close();
 			Assert.IsTrue(File.Exists(ini));
 			start();
-			Assert.IsFalse(field<CheckBox>("checkBoxLongtapLDown").Checked);
-			Assert.AreEqual(3.5m, field<NumericUpDown>("numericUpDownFreeze").Value);
-			Assert.AreEqual(7m, field<NumericUpDown>("numericUpDownAntiShake").Value);
-			Assert.IsTrue(field<CheckBox>("checkBoxWheelStroke").Checked);
-			Assert.AreEqual(-2m, field<NumericUpDown>("numericUpDownWheelValue").Value);
-			Assert.IsTrue(field<CheckBox>("checkBoxEscapeDrag").Checked);
-			Assert.IsTrue(field<CheckBox>("checkBoxIntelliClick").Checked);
+			assertSettings(false, 3.5m, 7m, true, -2m, true, true);
 			CollectionAssert.AreEqual(new string[] {"XLogo", "Foo"}, field<ListBox>("listBoxExceptions").Items);
 		}
 
@@ -214,13 +213,7 @@ namespace ClickNavigator.Tests
 			// 各キーの後の行が読めない値なので、初期値に戻る。IntelliClick も読まれる。
 			File.WriteAllText(ini, "LongTapConvert=False\nLongTapConvert=no\nFreeze=2.5\nFreeze=abc\nAntiShake=8\nAntiShake=x\nWheelStroke=True\nWheelStroke=1\nWheelValue=-6\nWheelValue=1.5\nEscapeDrag=True\nEscapeDrag=0\nIntelliClick=True\n");
 			start();
-			Assert.IsTrue(field<CheckBox>("checkBoxLongtapLDown").Checked);
-			Assert.AreEqual(1m, field<NumericUpDown>("numericUpDownFreeze").Value);
-			Assert.AreEqual(5m, field<NumericUpDown>("numericUpDownAntiShake").Value);
-			Assert.IsFalse(field<CheckBox>("checkBoxWheelStroke").Checked);
-			Assert.AreEqual(4m, field<NumericUpDown>("numericUpDownWheelValue").Value);
-			Assert.IsFalse(field<CheckBox>("checkBoxEscapeDrag").Checked);
-			Assert.IsTrue(field<CheckBox>("checkBoxIntelliClick").Checked);
+			assertSettings(true, 1m, 5m, false, 4m, false, true);
 		}
 
 		[Test]

@@ -48,16 +48,16 @@ namespace ClickNavigator.Tests
 		}
 
 		/// <summary>
-		/// マウスの操作を書き込み、最後の操作がフックを通るまで待って、その間のログを返します。
+		/// マウスの操作を書き込み、全ての操作がフックを通るまで待って、その間のログを返します。
 		/// </summary>
 		public static string[] Drive(params string[] lines)
 		{
 			long mark = File.Exists(log) ? new FileInfo(log).Length : 0;
 			using(StreamWriter writer = new StreamWriter(new FileStream(input, FileMode.Open, FileAccess.Write)))
 				writer.Write(string.Join("\n", lines) + "\n");
-			string last = "hook " + lines[lines.Length - 1] + " ";
+			int events = Array.FindAll(lines, line => !line.StartsWith("wait ")).Length;
 			string[] logged = new string[0];
-			Pump(() => Array.Exists(logged = readLog(mark), line => line.StartsWith(last)));
+			Pump(() => Array.FindAll(logged = readLog(mark), line => line.StartsWith("hook ")).Length >= events);
 			return logged;
 		}
 
