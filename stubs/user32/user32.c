@@ -1,6 +1,6 @@
 /*
  * user32.c: a stand-in for the parts of Windows' user32.dll that ClickNavigator calls, for Mono on
- * Linux and X11. It is not Windows: built as libuser32.so, it is reached through the dllmap in
+ * Linux and X11. It is built as libuser32.so and reached through the dllmap in
  * ClickNavigator.exe.config beside the exe.
  *
  * The mouse of this stand-in is a device file. When USER32_INPUT names a file or a FIFO, the hook
@@ -153,7 +153,8 @@ int UnhookWindowsHookEx(intptr_t handle)
 	return 1;
 }
 
-/* As Windows does, each injected event goes through the hook first, flagged as injected. */
+/* As Windows does, each injected event goes through the hook first, flagged as injected. The
+   events happen at the cursor point: ClickNavigator never passes MOVE, so dx and dy are unused. */
 void mouse_event(uint32_t flags, int32_t dx, int32_t dy, int32_t data, uintptr_t extra)
 {
 	size_t i;
