@@ -33,8 +33,6 @@ namespace ClickNavigator.Tests
 
 		private void start()
 		{
-			if(form != null)
-				form.Close();
 			form = new FormMain();
 			form.Show();
 		}
