@@ -54,16 +54,6 @@ namespace ClickNavigator
 	/// </summary>
 	public class MouseHook
 	{
-		[StructLayout( LayoutKind.Sequential )]
-		private struct MouseLowLevelHookStruct
-		{
-			public Point Point;
-			public int MouseData;
-			public int Flags;
-			public int Time;
-			public IntPtr ExtraInfo;
-		}
-
 		private delegate IntPtr HookProcedure(int code, IntPtr message, IntPtr state);
 
 		[DllImport( "user32.dll" )]
@@ -99,8 +89,9 @@ namespace ClickNavigator
 
 		private IntPtr hookProcedure(int code, IntPtr message, IntPtr state)
 		{
-			MouseLowLevelHookStruct s = (MouseLowLevelHookStruct)Marshal.PtrToStructure(state, typeof(MouseLowLevelHookStruct));
-			MouseHookedEventArgs e = new MouseHookedEventArgs((MouseMessage)message.ToInt32(), s.Point);
+			// MSLLHOOKSTRUCT は画面上の位置から始まる
+			Point point = (Point)Marshal.PtrToStructure(state, typeof(Point));
+			MouseHookedEventArgs e = new MouseHookedEventArgs((MouseMessage)message.ToInt32(), point);
 			// ハンドラはフォームのタイマーを操作するので、フックを作ったスレッドで呼び出す
 			if(Thread.CurrentThread == this.thread)
 				this.handler(this, e);
