@@ -234,7 +234,7 @@ namespace ClickNavigator.Tests
 			foreach(string folder in Directory.GetDirectories("/proc"))
 			{
 				int id;
-				if(int.TryParse(Path.GetFileName(folder), out id) && id != Process.GetCurrentProcess().Id)
+				if(int.TryParse(Path.GetFileName(folder), out id))
 				{
 					try
 					{
