@@ -127,6 +127,12 @@ namespace ClickNavigator.Tests
 				Harness.Drive("ldown 300 300", "lup 300 300"));
 			CollectionAssert.AreEqual(new string[] {"hook ldown 302 301 cancelled", "inject ldown 302 301", "hook lup 302 301 passed"},
 				Harness.Drive("ldown 302 301", "lup 302 301"));
+			// 長タップが無効なら、近くを押すとそのまま通る
+			field<CheckBox>("checkBoxLongtapLDown").Checked = false;
+			CollectionAssert.AreEqual(new string[] {"hook ldown 500 500 cancelled", "hook lup 500 500 cancelled"},
+				Harness.Drive("ldown 500 500", "lup 500 500"));
+			CollectionAssert.AreEqual(new string[] {"hook ldown 501 502 passed", "hook lup 501 502 passed"},
+				Harness.Drive("ldown 501 502", "lup 501 502"));
 		}
 
 		[Test]
