@@ -8,8 +8,6 @@ namespace DisplayGuard
     {
         public FormMain()
         {
-            this.components = null;
-            this.pushed = 0;
             this.InitializeComponent();
         }
 
@@ -29,7 +27,7 @@ namespace DisplayGuard
             this.button2 = new Button();
             this.button1 = new Button();
             this.labelHowToClose = new Label();
-            base.SuspendLayout();
+            this.SuspendLayout();
             this.button4.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             this.button4.Font = new Font("Tahoma", 15.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.button4.Location = new Point(0, 240);
@@ -41,7 +39,7 @@ namespace DisplayGuard
             this.button4.KeyDown += new KeyEventHandler(this.FormMain_KeyDown);
             this.button3.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             this.button3.Font = new Font("Tahoma", 15.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.button3.Location = new Point(0xff, 0);
+            this.button3.Location = new Point(255, 0);
             this.button3.Name = "button3";
             this.button3.Size = new Size(30, 30);
             this.button3.TabIndex = 6;
@@ -50,7 +48,7 @@ namespace DisplayGuard
             this.button3.KeyDown += new KeyEventHandler(this.FormMain_KeyDown);
             this.button2.Anchor = AnchorStyles.Right | AnchorStyles.Bottom;
             this.button2.Font = new Font("Tahoma", 15.75f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.button2.Location = new Point(0xff, 240);
+            this.button2.Location = new Point(255, 240);
             this.button2.Name = "button2";
             this.button2.Size = new Size(30, 30);
             this.button2.TabIndex = 5;
@@ -66,30 +64,30 @@ namespace DisplayGuard
             this.button1.Click += new EventHandler(this.button1_Click);
             this.button1.KeyDown += new KeyEventHandler(this.FormMain_KeyDown);
             this.labelHowToClose.Enabled = false;
-            this.labelHowToClose.Location = new Point(0x3d, 0x7d);
+            this.labelHowToClose.Location = new Point(61, 125);
             this.labelHowToClose.Name = "labelHowToClose";
-            this.labelHowToClose.Size = new Size(170, 0x17);
+            this.labelHowToClose.Size = new Size(170, 23);
             this.labelHowToClose.TabIndex = 8;
             this.labelHowToClose.Text = "ボタンを 1 ～ 4 まで順番に押すか、Esc キーを押すと終了します。";
-            base.AutoScaleBaseSize = new Size(5, 12);
-            base.ClientSize = new Size(0x11d, 270);
-            base.ControlBox = false;
-            base.Controls.Add(this.labelHowToClose);
-            base.Controls.Add(this.button4);
-            base.Controls.Add(this.button3);
-            base.Controls.Add(this.button2);
-            base.Controls.Add(this.button1);
-            base.FormBorderStyle = FormBorderStyle.None;
-            base.MaximizeBox = false;
-            base.MinimizeBox = false;
-            base.Name = "FormMain";
-            base.ShowInTaskbar = false;
+            this.AutoScaleBaseSize = new Size(5, 12);
+            this.ClientSize = new Size(285, 270);
+            this.ControlBox = false;
+            this.Controls.Add(this.labelHowToClose);
+            this.Controls.Add(this.button4);
+            this.Controls.Add(this.button3);
+            this.Controls.Add(this.button2);
+            this.Controls.Add(this.button1);
+            this.FormBorderStyle = FormBorderStyle.None;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.Name = "FormMain";
+            this.ShowInTaskbar = false;
             this.Text = "画面の掃除";
-            base.TopMost = true;
-            base.WindowState = FormWindowState.Maximized;
+            this.TopMost = true;
+            this.WindowState = FormWindowState.Maximized;
             this.KeyDown += new KeyEventHandler(this.FormMain_KeyDown);
-            base.Load += new EventHandler(this.FormMain_Load);
-            base.ResumeLayout(false);
+            this.Load += new EventHandler(this.FormMain_Load);
+            this.ResumeLayout(false);
         }
 
         private static void Main()
@@ -101,7 +99,7 @@ namespace DisplayGuard
         {
             if (e.KeyData == Keys.Escape)
             {
-                base.Close();
+                this.Close();
             }
         }
 
@@ -141,7 +139,7 @@ namespace DisplayGuard
         {
             if (this.pushed == 3)
             {
-                base.Close();
+                this.Close();
             }
             else
             {
@@ -153,8 +151,8 @@ namespace DisplayGuard
         {
             // Centred here rather than in the designer because the form is maximized, so its final
             // size is only known once it loads.
-            this.labelHowToClose.Left = (base.Width - this.labelHowToClose.Width) / 2;
-            this.labelHowToClose.Top = (base.Height - this.labelHowToClose.Height) / 2;
+            this.labelHowToClose.Left = (this.Width - this.labelHowToClose.Width) / 2;
+            this.labelHowToClose.Top = (this.Height - this.labelHowToClose.Height) / 2;
             // A disabled label cannot take focus, so focus stays where it was and keys still reach
             // a KeyDown handler that closes on Esc.
             this.labelHowToClose.Focus();
